@@ -1,0 +1,10 @@
+namespace DBTransact
+{
+    
+    
+    public partial class _Default
+    {
+
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,8 @@
+namespace DBTransact
+{
+    
+    
+    public partial class TransactionPage
+    {
+    }
+}
