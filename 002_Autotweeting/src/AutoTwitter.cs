@@ -454,12 +454,12 @@ namespace Autotweeting
         /// </summary>
         DataTable Unfollow = new DataTable();
         /// <summary>
-        /// Screen names of accounts that follow the account being checked for unfollows, appended
+        /// Screen names of accounts that follow the account being checked for unfollows, loaded
         /// by followerlist.
         /// </summary>
         DataTable follower_data = new DataTable();
         /// <summary>
-        /// Screen names the unfollow account is following, appended by followinglist; AutoUNFollow
+        /// Screen names the unfollow account is following, loaded by followinglist; AutoUNFollow
         /// walks this table and looks each name up in follower_data.
         /// </summary>
         DataTable following_data = new DataTable();
@@ -470,15 +470,14 @@ namespace Autotweeting
         /// </summary>
         DataTable following_dataf = new DataTable();
         /// <summary>
-        /// Twitter client reassigned by almost every method on every thread, so whichever thread
-        /// assigned it last decides which credentials the next call through it uses.
+        /// Not used: each method keeps its own Twitter client in a local, so no thread's call runs
+        /// under another thread's credentials.
         /// </summary>
         Twitter tr = null;
         TwitterUser user = null;
         /// <summary>
-        /// Last item created by updateList; when a worker calls updateList, the UI-thread
-        /// invocation sets this field and the worker then returns it, which is how the new item
-        /// reaches the caller.
+        /// Last item created by updateList on the UI thread; a worker gets its own item back from
+        /// Invoke instead.
         /// </summary>
         ListViewItem lt = null;
         /// <summary>
@@ -623,7 +622,7 @@ namespace Autotweeting
 
                         for (int ds1 = 0; ds1 < dss.Tables[0].Rows.Count; ds1++)
                         {
-                            daycount = int.Parse(dss.Tables[0].Rows[ds2]["keydaycount"].ToString());
+                            daycount = int.Parse(dss.Tables[0].Rows[ds1]["keydaycount"].ToString());
                             // Follows made for this row in this pass, compared with the row's
                             // follow column before each attempt.
                             kcount = 0;
@@ -652,7 +651,7 @@ namespace Autotweeting
                                         // cap of 150 is reached or daycount meets the follow
                                         // column; it logs the stop and sets maxreach, which ends
                                         // both the entry loop and the page loop.
-                                        if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds2]["follow"].ToString()))
+                                        if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds1]["follow"].ToString()))
                                         {
                                             maxreach = true;
                                             lv1 = updateList(listView3, "autofollow", "Maximum Follow Reached-Autofollow stopped today");
@@ -762,7 +761,7 @@ namespace Autotweeting
                                         // loop, so later rows of this account, and the
                                         // updatedaycount call for this row, are skipped once the
                                         // limit is reached.
-                                        if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds2]["follow"].ToString()))
+                                        if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds1]["follow"].ToString()))
                                         {
                                             lv1 = updateList(listView3, "autofollow", "Maximum Follow Reached-Autofollow stopped today");
                                             maxreach = true;
@@ -845,7 +844,7 @@ namespace Autotweeting
                                                                     {
                                                                         // Checked before each follower, so a limit reached
                                                                         // in the middle of a page ends that page at once.
-                                                                        if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds2]["follow"].ToString()))
+                                                                        if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds1]["follow"].ToString()))
                                                                         {
                                                                             maxreach = true;
                                                                             lv1 = updateList(listView3, "autofollow", "Maximum Follow Reached-Autofollow stopped today");
@@ -908,7 +907,7 @@ namespace Autotweeting
                                                                 // is set, no more follows happen, but the do loop
                                                                 // still requests pages until an empty page or an
                                                                 // exception ends it.
-                                                                if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds2]["follow"].ToString()))
+                                                                if (dayfollowcount == maxcount || daycount >= int.Parse(dss.Tables[0].Rows[ds1]["follow"].ToString()))
                                                                 {
                                                                     maxreach = true;
                                                                     lv1 = updateList(listView3, "autofollow", "Maximum Follow Reached-Autofollow stopped today");
@@ -1025,18 +1024,19 @@ namespace Autotweeting
         }
 
         /// <summary>
-        /// Appends every follower of the given account to follower_data, page by page from cursor
-        /// -1 until an empty page; rows already in the table are kept, and an exception ends the
-        /// walk with whatever has been added so far.
+        /// Clears follower_data, then loads every follower of the given account, page by page from
+        /// cursor -1 until an empty page; an exception ends the walk with whatever has been added
+        /// so far.
         /// </summary>
         public void followerlist(string username, string password)
         {
             try
             {
+                follower_data.Rows.Clear();
                 int j = 0;
                 // Uses the two-argument constructor, unlike the worker loops, which pass
                 // "app_source" as a third argument.
-                tr = new Twitter(username, password);
+                Twitter tr = new Twitter(username, password);
 
                 TwitterParameters parameters = new TwitterParameters();
 
@@ -1112,7 +1112,7 @@ namespace Autotweeting
             try
             {
                 following_dataf.Rows.Clear();
-                tr = new Twitter(username, password);
+                Twitter tr = new Twitter(username, password);
 
                 TwitterParameters parameters = new TwitterParameters();
 
@@ -1157,14 +1157,14 @@ namespace Autotweeting
 
         }
         /// <summary>
-        /// Same paging as followinglist_filter but appends to following_data without clearing it,
-        /// so names from earlier loads stay in the table.
+        /// Same paging as followinglist_filter, clearing and loading following_data.
         /// </summary>
         public void followinglist(string username, string password)
         {
             try
             {
-                tr = new Twitter(username, password);
+                following_data.Rows.Clear();
+                Twitter tr = new Twitter(username, password);
 
                 TwitterParameters parameters = new TwitterParameters();
 
@@ -1216,7 +1216,7 @@ namespace Autotweeting
             int num = 0;
             try
             {
-                tr = new Twitter(username, password);
+                Twitter tr = new Twitter(username, password);
 
                 TwitterParameters parameters = new TwitterParameters();
 
@@ -1263,7 +1263,7 @@ namespace Autotweeting
             int num = 0;
             try
             {
-                tr = new Twitter(username, password);
+                Twitter tr = new Twitter(username, password);
 
                 TwitterParameters parameters = new TwitterParameters();
 
@@ -1342,7 +1342,7 @@ namespace Autotweeting
                     // has; it is reset after each name.
                     int duncount = 0;
                     i = 0;
-                    tr = new Twitter(dasd.Tables[0].Rows[ds1]["tuser"].ToString(), dasd.Tables[0].Rows[ds1]["tpass"].ToString(), "app_source");
+                    Twitter tr = new Twitter(dasd.Tables[0].Rows[ds1]["tuser"].ToString(), dasd.Tables[0].Rows[ds1]["tpass"].ToString(), "app_source");
 
                     // Both lists must be loaded before the comparison; a failed load leaves a
                     // shorter list, and a missing follower row makes its name look like a
@@ -1449,7 +1449,7 @@ namespace Autotweeting
                     // throws into the catch below, which logs it and retries.
                     for (int sz = 0; sz < 5; sz++)
                     {
-                        tr = new Twitter(ds2.Tables[0].Rows[sz]["tuser"].ToString(), ds2.Tables[0].Rows[sz]["tpass"].ToString(), "app_source");
+                        Twitter tr = new Twitter(ds2.Tables[0].Rows[sz]["tuser"].ToString(), ds2.Tables[0].Rows[sz]["tpass"].ToString(), "app_source");
                         ListViewItem lv1 = updateList(listView1, "autotweet", "posting tweet");
                         // Posts the text; the list item created just before is then updated so its
                         // second column shows the text that was sent.
@@ -1516,15 +1516,14 @@ namespace Autotweeting
 
         /// <summary>
         /// Adds a log line whose first column is url and second is status, marshalling to the UI
-        /// thread when needed; the item comes back through the shared lt field because the value
-        /// returned by Invoke is not used.
+        /// thread when needed; a worker gets the new item back as the value that Invoke returns.
         /// </summary>
         private ListViewItem updateList(ListView ct, string url, string status)
         {
             if (ct.InvokeRequired)
             {
                 updateListDelegate d = new updateListDelegate(updateList);
-                ct.Invoke(d, new object[] { ct, url, status });
+                return (ListViewItem)ct.Invoke(d, new object[] { ct, url, status });
             }
             else
             {
