@@ -641,7 +641,12 @@ namespace Autotweeting
                                 {
                                     if (maxreach == true)
                                     { break; }
-                                    ds.ReadXml(XmlReader.Create("http://search.twitter.com/search.atom?q=" + dss.Tables[0].Rows[ds1]["keyword"].ToString() + "&output=rss&rpp=100&page=" + inc, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }));
+                                    // The page's reader is closed, which gives its connection back: an
+                                    // open one holds one of the two that all the workers share.
+                                    using (XmlReader page = XmlReader.Create("http://search.twitter.com/search.atom?q=" + dss.Tables[0].Rows[ds1]["keyword"].ToString() + "&output=rss&rpp=100&page=" + inc, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
+                                    {
+                                        ds.ReadXml(page);
+                                    }
                                     // Rows of table 2 drive the loop, while the screen name is
                                     // read from table 4 at the same index, so the two tables are
                                     // assumed to line up row for row.

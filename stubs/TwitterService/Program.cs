@@ -82,8 +82,9 @@ static class Program
                 answer = ex.Message;
             }
             byte[] content = Encoding.UTF8.GetBytes(answer);
+            // Mono reads Proxy-Connection, not Connection, on an answer that came through a proxy.
             Write(stream, "HTTP/1.1 " + status + (status == 200 ? " OK" : " Error") + "\r\nContent-Type: " + (status == 200 ? "application/xml" : "text/plain") +
-                "; charset=utf-8\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\n\r\n");
+                "; charset=utf-8\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
             stream.Write(content, 0, content.Length);
         }
     }
