@@ -7,7 +7,7 @@ using System.Web.UI.WebControls.WebParts;
 
 namespace DBTransact
 {
-    public partial class _Default
+    public partial class _Default : System.Web.UI.Page
     {
     }
 }
