@@ -42,7 +42,18 @@ static class Program
         while (true)
         {
             TcpClient client = listener.AcceptTcpClient();
-            new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            new Thread(() =>
+            {
+                // A client that leaves before its answer, such as a start script's port probe, ends
+                // only its own thread.
+                try
+                {
+                    Serve(client);
+                }
+                catch (IOException)
+                {
+                }
+            }) { IsBackground = true }.Start();
         }
     }
 
