@@ -15,12 +15,7 @@ namespace AutoTwitter.Tests
 
         public Site()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-            {
-                root = Path.GetDirectoryName(root);
-            }
-            serve = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(root, "001_DBTransact", "serve") + "\" 18080") { UseShellExecute = false });
+            serve = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(StandIns.Root(), "001_DBTransact", "serve") + "\" 18080") { UseShellExecute = false });
         }
 
         /// <summary>

@@ -34,11 +34,7 @@ namespace AutoTwitter.Tests
         public StandIns()
         {
             Directory.CreateDirectory(folder);
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-            {
-                root = Path.GetDirectoryName(root);
-            }
+            string root = Root();
 
             StringBuilder seed = new StringBuilder();
             foreach (string name in "tw1 tw2 tw3 f1 celeb c1 c2 a1 a2 a3 a4 g1 gx p1 p2 q1 q2 r1 u1 u2 x1 x2 x3 y1 y2".Split(' '))
@@ -134,6 +130,19 @@ INSERT INTO tweet_queue (tid, accid, tweets, sent) VALUES (1, 101, 'first tweet'
             Form form = null;
             WaitFor(() => (form = Application.OpenForms.OfType<Autotweeting.AutoTwitter>().FirstOrDefault(f => Field<string>(f, "clientid") == clientid.ToString())) != null);
             return form;
+        }
+
+        /// <summary>
+        /// The repository's root: the first folder above the tests' output that holds stubs/.
+        /// </summary>
+        public static string Root()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root);
+            }
+            return root;
         }
 
         public static T Field<T>(object target, string name)
