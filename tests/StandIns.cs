@@ -117,7 +117,6 @@ INSERT INTO tweet_queue (tid, accid, tweets, sent) VALUES (1, 101, 'first tweet'
         public Form StartAutoTwitter(long clientid)
         {
             string resources = Application.StartupPath + "//client.resources";
-            // The form keeps its reader of the last file open: that file is replaced, not written over.
             File.Delete(resources);
             using (ResourceWriter writer = new ResourceWriter(resources))
             {

@@ -7,7 +7,7 @@
  * DataTable schemas and read the client id before it starts the threads, because the loops add
  * rows to those tables and pass the id to every query. Follow and unfollow events collect in
  * memory and are bulk-copied into tweet_aflog at the end of a pass, after which each loop sleeps
- * and calls itself again.
+ * and its thread calls it again.
  */
 using System;
 using System.Collections.Generic;
@@ -481,8 +481,8 @@ namespace Autotweeting
         /// </summary>
         ListViewItem lt = null;
         /// <summary>
-        /// Scratch row reused for every follow and unfollow log entry before it is added to follow
-        /// or Unfollow.
+        /// Scratch row reused for every follow log entry before it is added to follow; AutoUNFollow,
+        /// on its own thread, keeps its own.
         /// </summary>
         DataRow myNewRow;
         /// <summary>
@@ -520,11 +520,12 @@ namespace Autotweeting
                 }
 
             }
+            rr.Close();
             // Only slot 1 of this local ten-slot array is used, and the array goes out of scope
             // when the handler returns while the thread keeps running.
             Thread[] AuthorizeThreads = new Thread[10];
             ListViewItem msg = updateList(listView1, "autotweet", "started");
-            AuthorizeThreads[1] = new Thread(() => Autotweet());
+            AuthorizeThreads[1] = new Thread(() => { while (true) { Autotweet(); } });
             AuthorizeThreads[1].Name = "Autotweet";
             AuthorizeThreads[1].Start();
             // IsBackground may be set after Start; a background thread does not keep the process
@@ -538,7 +539,7 @@ namespace Autotweeting
         /// <summary>
         /// One follow pass over every account of the client: it checks the follow ratio, then works
         /// through that account's keyword and user rows until the limits stop it, writes day counts
-        /// back, flushes the follow log, waits five minutes and calls itself for the next pass.
+        /// back, flushes the follow log and waits five minutes; its thread then calls it again.
         /// </summary>
         public void AutoFollow()
         {
@@ -987,10 +988,9 @@ namespace Autotweeting
                     ListViewItem msg2 = updateList(listView3, "Autofollow", "Update History of follower");
                     Bulkinsert();
                 }
-                // Waits 300000 ms (5 minutes), then starts the next pass by calling itself, which
+                // Waits 300000 ms (5 minutes), then returns to its thread for the next pass, which
                 // resets all locals and re-reads accounts and keywords.
                 System.Threading.Thread.Sleep(300000);
-                AutoFollow();
             }
             catch (Exception ex)
             {
@@ -998,7 +998,6 @@ namespace Autotweeting
                 // follow are not written here and wait for the next successful Bulkinsert.
                 lv1 = updateList(listView3, ex.Message.ToString(), "Error");
                 System.Threading.Thread.Sleep(300000);
-                AutoFollow();
             }
         }
 
@@ -1030,8 +1029,8 @@ namespace Autotweeting
 
         /// <summary>
         /// Clears follower_data, then loads every follower of the given account, page by page from
-        /// cursor -1 until an empty page; an exception ends the walk with whatever has been added
-        /// so far.
+        /// cursor -1 until an empty page; an exception is passed on to the caller, so a partial
+        /// list is never taken for the whole.
         /// </summary>
         public void followerlist(string username, string password)
         {
@@ -1078,7 +1077,7 @@ namespace Autotweeting
                 while (true);
             }
             catch (Exception ex)
-            { }
+            { throw; }
         }
 
         /// <summary>
@@ -1312,7 +1311,7 @@ namespace Autotweeting
         /// <summary>
         /// One unfollow pass over the client's accounts: for each, it loads followers and
         /// following, unfollows up to the daily cap of names with no match among the followers,
-        /// then flushes the log, waits and calls itself.
+        /// then flushes the log and waits; its thread then calls it for the next pass.
         /// </summary>
         public void AutoUNFollow()
         {
@@ -1349,9 +1348,9 @@ namespace Autotweeting
                     i = 0;
                     Twitter tr = new Twitter(dasd.Tables[0].Rows[ds1]["tuser"].ToString(), dasd.Tables[0].Rows[ds1]["tpass"].ToString(), "app_source");
 
-                    // Both lists must be loaded before the comparison; a failed load leaves a
-                    // shorter list, and a missing follower row makes its name look like a
-                    // non-follower.
+                    // Both lists must be loaded before the comparison; a failed follower load
+                    // throws into the catch below, since a missing follower row would make its
+                    // name look like a non-follower.
                     followerlist(dasd.Tables[0].Rows[ds1]["tuser"].ToString(), dasd.Tables[0].Rows[ds1]["tpass"].ToString());
 
                     followinglist(dasd.Tables[0].Rows[ds1]["tuser"].ToString(), dasd.Tables[0].Rows[ds1]["tpass"].ToString());
@@ -1360,7 +1359,7 @@ namespace Autotweeting
                     updateListItem(listView2, msg, "completed");
                     for (int rj = 0; rj < following_data.Rows.Count; rj++)
                     {
-                        if (i <= dayunfollow)
+                        if (i < dayunfollow)
                         {
                             // Linear scan; after the first match duncount stays 1. For name a and
                             // followers b, a, c: b gives 0, a gives 1, and c is not compared, so a
@@ -1385,14 +1384,14 @@ namespace Autotweeting
                             if (duncount == 0)
                             {
 
-                                if (i <= dayunfollow)
+                                if (i < dayunfollow)
                                 {
                                     TwitterUser useru = new TwitterUser();
                                     useru.ScreenName = following_data.Rows[rj]["username"].ToString();
                                     // An exception here ends the whole pass in the catch below,
                                     // skipping the remaining names and accounts.
                                     tr.User.UnFollowUser(useru);
-                                    myNewRow = Unfollow.NewRow();
+                                    DataRow myNewRow = Unfollow.NewRow();
                                     myNewRow["username"] = following_data.Rows[rj]["username"].ToString();
                                     myNewRow["fdate"] = DateTime.Now;
                                     myNewRow["clientid"] = clientid;
@@ -1412,23 +1411,22 @@ namespace Autotweeting
             }
             catch (Exception ex)
             {
-                // On error, waits 500000 ms (about 8 minutes 20 seconds) and starts again without
-                // flushing the unfollow log.
+                // On error, waits 500000 ms (about 8 minutes 20 seconds) and returns to its thread,
+                // which starts again without flushing the unfollow log.
                 System.Threading.Thread.Sleep(500000);
-                AutoUNFollow();
+                return;
             }
             // Writes and empties the unfollow log after a pass that ran to its end.
             UFBulkinsert();
             System.Threading.Thread.Sleep(500000);
             msg = updateList(listView2, "autoUnfollow - ", "sleepmode");
-            AutoUNFollow();
         }
         #endregion
         #region AutoTweet
         /// <summary>
-        /// Posting loop: fetches the client's queued rows and posts a row's tweets text with that
-        /// row's credentials, pausing 30 seconds between attempts and starting over by calling
-        /// itself.
+        /// One posting pass: fetches the client's queued rows and posts a row's tweets text with
+        /// that row's credentials, pausing 30 seconds after the attempt; its thread then calls it
+        /// for the next pass.
         /// </summary>
         public void Autotweet()
         {
@@ -1462,19 +1460,17 @@ namespace Autotweeting
                         updateListItem(listView1, lv1, ds2.Tables[0].Rows[sz]["tweets"].ToString());
                         lv1 = updateList(listView1, "Autotweet", "sleep mode");
                         System.Threading.Thread.Sleep(30000);
-                        // The call here starts a new pass, which queries the queue again before
-                        // anything further is posted, so while it runs the loop does not move on
-                        // to row 1.
-                        Autotweet();
+                        // Returning ends the pass; the next one queries the queue again before
+                        // anything further is posted, so the loop does not move on to row 1.
+                        return;
 
                     }
                 }
                 ListViewItem lv;
-                // Reached when the queue is empty: logs sleep mode, waits 30 seconds and queries
-                // again.
+                // Reached when the queue is empty: logs sleep mode and waits 30 seconds before the
+                // next pass queries again.
                 lv = updateList(listView1, "Autotweet", "sleep mode");
                 System.Threading.Thread.Sleep(30000);
-                Autotweet();
 
             }
             catch (Exception ex)
@@ -1483,7 +1479,6 @@ namespace Autotweeting
                 // after the same 30-second wait.
                 ListViewItem lv1 = updateList(listView1, ex.Message.ToString(), "Error-Went to Sleepmode");
                 System.Threading.Thread.Sleep(30000);
-                Autotweet();
             }
         }
 
@@ -1632,23 +1627,24 @@ namespace Autotweeting
                     }
 
                 }
+                rr.Close();
 
-                // Starts posting, unfollowing and following in that order; each runs its own
-                // endless loop, and all three share the fields above.
+                // Starts posting, unfollowing and following in that order; each thread runs its
+                // method's passes in an endless loop, and all three share the fields above.
                 Thread[] AuthorizeThreads = new Thread[10];
-                AuthorizeThreads[1] = new Thread(() => Autotweet());
+                AuthorizeThreads[1] = new Thread(() => { while (true) { Autotweet(); } });
                 AuthorizeThreads[1].Name = "Autotweet";
                 AuthorizeThreads[1].Start();
                 AuthorizeThreads[1].IsBackground = true;
 
 
-                AuthorizeThreads[3] = new Thread(() => AutoUNFollow());
+                AuthorizeThreads[3] = new Thread(() => { while (true) { AutoUNFollow(); } });
                 AuthorizeThreads[3].Name = "AutoUnfollow";
                 AuthorizeThreads[3].Start();
                 AuthorizeThreads[3].IsBackground = true;
 
 
-                AuthorizeThreads[2] = new Thread(() => AutoFollow());
+                AuthorizeThreads[2] = new Thread(() => { while (true) { AutoFollow(); } });
                 AuthorizeThreads[2].Name = "Autofollow";
                 AuthorizeThreads[2].Start();
                 AuthorizeThreads[2].IsBackground = true;
