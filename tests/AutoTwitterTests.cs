@@ -93,7 +93,8 @@ namespace AutoTwitter.Tests
         }
 
         /// <summary>
-        /// u1 follows x1 to x3 and only x1 follows back; u2 follows y1 and y2 and only y2 follows back.
+        /// u1 follows x1 to x3 and only x1 follows back; u2 follows y1 and y2 and only y2 follows back,
+        /// while y1 follows u1.
         /// </summary>
         [Fact]
         public void AutoUnfollowUnfollowsEachAccountsNonFollowers()

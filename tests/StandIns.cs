@@ -49,7 +49,7 @@ namespace AutoTwitter.Tests
             }
             seed.AppendLine("status gx gatekeyword here");
             seed.AppendLine("status q1 pineapplepizza tonight\nstatus r1 mangochutney recipe\nstatus q2 pineapplepizza is fine");
-            seed.AppendLine("follow u1 x1\nfollow u1 x2\nfollow u1 x3\nfollow x1 u1\nfollow u2 y1\nfollow u2 y2\nfollow y2 u2");
+            seed.AppendLine("follow u1 x1\nfollow u1 x2\nfollow u1 x3\nfollow x1 u1\nfollow y1 u1\nfollow u2 y1\nfollow u2 y2\nfollow y2 u2");
             File.WriteAllText(Path.Combine(folder, "twitter.seed"), seed.ToString());
 
             File.WriteAllText(Path.Combine(folder, "data.sql"), @"
