@@ -117,7 +117,6 @@ INSERT INTO tweet_queue (tid, accid, tweets, sent) VALUES (1, 101, 'first tweet'
         public Form StartAutoTwitter(long clientid)
         {
             string resources = Application.StartupPath + "//client.resources";
-            File.Delete(resources);
             using (ResourceWriter writer = new ResourceWriter(resources))
             {
                 writer.AddResource("tclient-id", clientid.ToString());
