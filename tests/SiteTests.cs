@@ -15,7 +15,7 @@ namespace AutoTwitter.Tests
 
         public Site()
         {
-            serve = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(StandIns.Root(), "001_DBTransact", "serve") + "\" 18080") { UseShellExecute = false });
+            serve = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(StandIns.Root(), "DBTransact", "serve") + "\" 18080") { UseShellExecute = false });
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ INSERT INTO tweet_queue (tid, accid, tweets, sent) VALUES (1, 101, 'first tweet'
 
             SqlConnectionStringBuilder connection = new SqlConnectionStringBuilder(ConfigurationManager.AppSettings["Connection"]);
             Start(root, "SqlServer", connection.DataSource.Split(',')[1] + " \"" + Path.Combine(folder, "test.sqlite") + "\" \"" +
-                Path.Combine(root, "002_Autotweeting", "schema.sql") + "\" \"" + Path.Combine(folder, "data.sql") + "\"", null);
+                Path.Combine(root, "Autotweeting", "schema.sql") + "\" \"" + Path.Combine(folder, "data.sql") + "\"", null);
             Start(root, "TwitterService", TwitterPort + " \"" + Path.Combine(folder, "twitter.seed") + "\"", twitterLines);
             // Mono's web requests, the search feed's included, go through this proxy.
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + TwitterPort + "/");
