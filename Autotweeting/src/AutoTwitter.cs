@@ -465,7 +465,7 @@ namespace Autotweeting
         DataTable following_data = new DataTable();
         /// <summary>
         /// Screen names the current follow account already follows; followinglist_filter clears and
-        /// reloads it per account, and AutoFollow appends each new follow so ISFollower skips it
+        /// reloads it per account, and AutoFollow appends each new follow so IsFollowing skips it
         /// later in the same pass.
         /// </summary>
         DataTable following_dataf = new DataTable();
@@ -597,7 +597,7 @@ namespace Autotweeting
                     int maxcountfollower = 0;
                     string pagination = null;
 
-                    // Must run before any ISFollower check, because it reloads following_dataf for
+                    // Must run before any IsFollowing check, because it reloads following_dataf for
                     // this account; the following count below is then just its row count, with no
                     // second walk through the API.
                     followinglist_filter(dsas.Tables[0].Rows[ds2]["tuser"].ToString(), dsas.Tables[0].Rows[ds2]["tpass"].ToString());
@@ -686,10 +686,10 @@ namespace Autotweeting
 
                                                             user = new TwitterUser();
                                                             user.ScreenName = name.ToString();
-                                                            // ISFollower returning true means this account
+                                                            // IsFollowing returning true means this account
                                                             // already follows the name, so no API call is made
                                                             // and no counter moves.
-                                                            if (!ISFollower(user.ScreenName.ToString()))
+                                                            if (!IsFollowing(user.ScreenName.ToString()))
                                                             {
                                                                 // Only after FollowUser returns are the log row and
                                                                 // the following_dataf row added and the four
@@ -790,7 +790,7 @@ namespace Autotweeting
                                                         // Follows the named user itself unless
                                                         // following_dataf already lists them, with the same
                                                         // bookkeeping as in the keyword branch.
-                                                        if (!ISFollower(user.ScreenName.ToString()))
+                                                        if (!IsFollowing(user.ScreenName.ToString()))
                                                         {
                                                             tr.User.FollowUser(user);
                                                             myNewRow = follow.NewRow();
@@ -863,7 +863,7 @@ namespace Autotweeting
                                                                                 // The screen name is taken from the TwitterUser's
                                                                                 // ToString result.
                                                                                 user.ScreenName = u.ToString();
-                                                                                if (!ISFollower(user.ScreenName.ToString()))
+                                                                                if (!IsFollowing(user.ScreenName.ToString()))
                                                                                 {
                                                                                     tr.User.FollowUser(user);
                                                                                     myNewRow = follow.NewRow();
@@ -1109,7 +1109,7 @@ namespace Autotweeting
         /// <summary>
         /// Clears following_dataf, then loads every account the given user follows, page by page
         /// from cursor -1 until an empty page; an exception leaves it with the pages read so far,
-        /// which ISFollower then uses.
+        /// which IsFollowing then uses.
         /// </summary>
         public void followinglist_filter(string username, string password)
         {
@@ -1659,11 +1659,11 @@ namespace Autotweeting
         #region Filters
 
         /// <summary>
-        /// Despite its name, checks whether uname is among the accounts the current follow account
+        /// Checks whether uname is among the accounts the current follow account
         /// already follows, by a linear scan of following_dataf; a hit logs a line to listView3 and
         /// returns true.
         /// </summary>
-        public bool ISFollower(string uname)
+        public bool IsFollowing(string uname)
         {
             bool result = false;
             try
