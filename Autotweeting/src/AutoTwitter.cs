@@ -469,11 +469,6 @@ namespace Autotweeting
         /// later in the same pass.
         /// </summary>
         DataTable following_dataf = new DataTable();
-        /// <summary>
-        /// Not used: each method keeps its own Twitter client in a local, so no thread's call runs
-        /// under another thread's credentials.
-        /// </summary>
-        Twitter tr = null;
         TwitterUser user = null;
         /// <summary>
         /// Last item created by updateList on the UI thread; a worker gets its own item back from
