@@ -119,7 +119,7 @@ namespace AutoTwitter.Tests
             form.Invoke(new MethodInvoker(() => form.GetType().GetMethod("notifyIcon1_MouseDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .Invoke(form, new object[] { tray, new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0) })));
             Assert.True((bool)form.Invoke(new System.Func<bool>(() => form.Visible)));
-            Click(form, "saveToolStripMenuItem");
+            Click(form, "autostartExitToolStripMenuItem");
             Assert.False((bool)form.Invoke(new System.Func<bool>(() => form.Visible)));
             Click(form, "autoTwitterToolStripMenuItem");
             // Maximizing needs a window manager, which Xvfb has not: only the showing is checked.
@@ -127,7 +127,7 @@ namespace AutoTwitter.Tests
             Click(form, "exitToolStripMenuItem");
             Assert.False((bool)form.Invoke(new System.Func<bool>(() => form.Visible || tray.Visible)));
 
-            Click(form, "newProjectToolStripMenuItem");
+            Click(form, "startToolStripMenuItem");
             Assert.Contains("autotweet | started", Lines(form, "listView1"));
             WaitFor(() => Lines(form, "listView1").Count(line => line == "Autotweet | sleep mode") == 2);
         }

@@ -59,13 +59,13 @@ namespace Autotweeting
         private ColumnHeader columnHeader10;
         private ColumnHeader columnHeader11;
         private MenuStrip menuStrip1;
-        private ToolStripMenuItem projectToolStripMenuItem;
-        private ToolStripMenuItem newProjectToolStripMenuItem;
-        private ToolStripMenuItem saveToolStripMenuItem;
+        private ToolStripMenuItem autostartToolStripMenuItem;
+        private ToolStripMenuItem startToolStripMenuItem;
+        private ToolStripMenuItem autostartExitToolStripMenuItem;
         private NotifyIcon notifyIcon1;
         private ContextMenuStrip contextMenuStrip1;
         private ToolStripMenuItem autoTwitterToolStripMenuItem;
-        private ToolStripMenuItem projectWizardToolStripMenuItem;
+        private ToolStripMenuItem helpToolStripMenuItem;
         private ToolStripMenuItem exitToolStripMenuItem;
         private TabPage tab;
         /// <summary>
@@ -122,13 +122,13 @@ namespace Autotweeting
             this.columnHeader10 = new System.Windows.Forms.ColumnHeader();
             this.columnHeader11 = new System.Windows.Forms.ColumnHeader();
             this.menuStrip1 = new System.Windows.Forms.MenuStrip();
-            this.projectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.newProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.saveToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.autostartToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.startToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.autostartExitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.notifyIcon1 = new System.Windows.Forms.NotifyIcon(this.components);
             this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
             this.autoTwitterToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.projectWizardToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.helpToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.tab = new System.Windows.Forms.TabPage();
             this.columnHeader2 = new System.Windows.Forms.ColumnHeader();
@@ -295,7 +295,7 @@ namespace Autotweeting
             // menuStrip1
             // 
             this.menuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.projectToolStripMenuItem});
+            this.autostartToolStripMenuItem});
             this.menuStrip1.Location = new System.Drawing.Point(0, 0);
             this.menuStrip1.Name = "menuStrip1";
             this.menuStrip1.Size = new System.Drawing.Size(942, 24);
@@ -303,29 +303,29 @@ namespace Autotweeting
             this.menuStrip1.Text = "menuStrip1";
             this.menuStrip1.ItemClicked += new System.Windows.Forms.ToolStripItemClickedEventHandler(this.menuStrip1_ItemClicked);
             // 
-            // projectToolStripMenuItem
+            // autostartToolStripMenuItem
             // 
-            this.projectToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.newProjectToolStripMenuItem,
-            this.saveToolStripMenuItem});
-            this.projectToolStripMenuItem.Name = "projectToolStripMenuItem";
-            this.projectToolStripMenuItem.Size = new System.Drawing.Size(68, 20);
-            this.projectToolStripMenuItem.Text = "Autostart";
+            this.autostartToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.startToolStripMenuItem,
+            this.autostartExitToolStripMenuItem});
+            this.autostartToolStripMenuItem.Name = "autostartToolStripMenuItem";
+            this.autostartToolStripMenuItem.Size = new System.Drawing.Size(68, 20);
+            this.autostartToolStripMenuItem.Text = "Autostart";
             // 
-            // newProjectToolStripMenuItem
+            // startToolStripMenuItem
             // 
-            this.newProjectToolStripMenuItem.Name = "newProjectToolStripMenuItem";
-            this.newProjectToolStripMenuItem.Size = new System.Drawing.Size(98, 22);
-            this.newProjectToolStripMenuItem.Text = "Start";
-            this.newProjectToolStripMenuItem.Visible = false;
-            this.newProjectToolStripMenuItem.Click += new System.EventHandler(this.newProjectToolStripMenuItem_Click);
+            this.startToolStripMenuItem.Name = "startToolStripMenuItem";
+            this.startToolStripMenuItem.Size = new System.Drawing.Size(98, 22);
+            this.startToolStripMenuItem.Text = "Start";
+            this.startToolStripMenuItem.Visible = false;
+            this.startToolStripMenuItem.Click += new System.EventHandler(this.startToolStripMenuItem_Click);
             // 
-            // saveToolStripMenuItem
+            // autostartExitToolStripMenuItem
             // 
-            this.saveToolStripMenuItem.Name = "saveToolStripMenuItem";
-            this.saveToolStripMenuItem.Size = new System.Drawing.Size(98, 22);
-            this.saveToolStripMenuItem.Text = "Exit";
-            this.saveToolStripMenuItem.Click += new System.EventHandler(this.saveToolStripMenuItem_Click);
+            this.autostartExitToolStripMenuItem.Name = "autostartExitToolStripMenuItem";
+            this.autostartExitToolStripMenuItem.Size = new System.Drawing.Size(98, 22);
+            this.autostartExitToolStripMenuItem.Text = "Exit";
+            this.autostartExitToolStripMenuItem.Click += new System.EventHandler(this.autostartExitToolStripMenuItem_Click);
             // 
             // notifyIcon1
             // 
@@ -340,7 +340,7 @@ namespace Autotweeting
             // 
             this.contextMenuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.autoTwitterToolStripMenuItem,
-            this.projectWizardToolStripMenuItem,
+            this.helpToolStripMenuItem,
             this.exitToolStripMenuItem});
             this.contextMenuStrip1.Name = "contextMenuStrip1";
             this.contextMenuStrip1.Size = new System.Drawing.Size(135, 70);
@@ -353,13 +353,13 @@ namespace Autotweeting
             this.autoTwitterToolStripMenuItem.Visible = false;
             this.autoTwitterToolStripMenuItem.Click += new System.EventHandler(this.autoTwitterToolStripMenuItem_Click);
             // 
-            // projectWizardToolStripMenuItem
+            // helpToolStripMenuItem
             // 
-            this.projectWizardToolStripMenuItem.Name = "projectWizardToolStripMenuItem";
-            this.projectWizardToolStripMenuItem.Size = new System.Drawing.Size(134, 22);
-            this.projectWizardToolStripMenuItem.Text = "Help";
-            this.projectWizardToolStripMenuItem.Visible = false;
-            this.projectWizardToolStripMenuItem.Click += new System.EventHandler(this.projectWizardToolStripMenuItem_Click);
+            this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
+            this.helpToolStripMenuItem.Size = new System.Drawing.Size(134, 22);
+            this.helpToolStripMenuItem.Text = "Help";
+            this.helpToolStripMenuItem.Visible = false;
+            this.helpToolStripMenuItem.Click += new System.EventHandler(this.helpToolStripMenuItem_Click);
             // 
             // exitToolStripMenuItem
             // 
@@ -500,7 +500,7 @@ namespace Autotweeting
         /// Handler of the hidden Start item: rereads the client id and starts one more Autotweet
         /// thread next to the one AutoTwitter_Load already started.
         /// </summary>
-        private void newProjectToolStripMenuItem_Click(object sender, EventArgs e)
+        private void startToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // Enumerates every entry in the resource file; if "tclient-id" appears more than once,
             // the last one read is kept.
@@ -1712,7 +1712,7 @@ namespace Autotweeting
             this.Visible = true;
         }
 
-        private void projectWizardToolStripMenuItem_Click(object sender, EventArgs e)
+        private void helpToolStripMenuItem_Click(object sender, EventArgs e)
         {
 
         }
@@ -1778,7 +1778,7 @@ namespace Autotweeting
         /// The Exit item of the Autostart menu only hides the window, leaving the tray icon and the
         /// workers running.
         /// </summary>
-        private void saveToolStripMenuItem_Click(object sender, EventArgs e)
+        private void autostartExitToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this.Hide();
         }
