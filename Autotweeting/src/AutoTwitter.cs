@@ -518,14 +518,14 @@ namespace Autotweeting
             rr.Close();
             // Only slot 1 of this local ten-slot array is used, and the array goes out of scope
             // when the handler returns while the thread keeps running.
-            Thread[] AuthorizeThreads = new Thread[10];
+            Thread[] workerThreads = new Thread[10];
             ListViewItem msg = updateList(listView1, "autotweet", "started");
-            AuthorizeThreads[1] = new Thread(() => { while (true) { Autotweet(); } });
-            AuthorizeThreads[1].Name = "Autotweet";
-            AuthorizeThreads[1].Start();
+            workerThreads[1] = new Thread(() => { while (true) { Autotweet(); } });
+            workerThreads[1].Name = "Autotweet";
+            workerThreads[1].Start();
             // IsBackground may be set after Start; a background thread does not keep the process
             // alive once the foreground threads end.
-            AuthorizeThreads[1].IsBackground = true;
+            workerThreads[1].IsBackground = true;
 
         }
         #endregion
@@ -1626,23 +1626,23 @@ namespace Autotweeting
 
                 // Starts posting, unfollowing and following in that order; each thread runs its
                 // method's passes in an endless loop, and all three share the fields above.
-                Thread[] AuthorizeThreads = new Thread[10];
-                AuthorizeThreads[1] = new Thread(() => { while (true) { Autotweet(); } });
-                AuthorizeThreads[1].Name = "Autotweet";
-                AuthorizeThreads[1].Start();
-                AuthorizeThreads[1].IsBackground = true;
+                Thread[] workerThreads = new Thread[10];
+                workerThreads[1] = new Thread(() => { while (true) { Autotweet(); } });
+                workerThreads[1].Name = "Autotweet";
+                workerThreads[1].Start();
+                workerThreads[1].IsBackground = true;
 
 
-                AuthorizeThreads[3] = new Thread(() => { while (true) { AutoUNFollow(); } });
-                AuthorizeThreads[3].Name = "AutoUnfollow";
-                AuthorizeThreads[3].Start();
-                AuthorizeThreads[3].IsBackground = true;
+                workerThreads[3] = new Thread(() => { while (true) { AutoUNFollow(); } });
+                workerThreads[3].Name = "AutoUnfollow";
+                workerThreads[3].Start();
+                workerThreads[3].IsBackground = true;
 
 
-                AuthorizeThreads[2] = new Thread(() => { while (true) { AutoFollow(); } });
-                AuthorizeThreads[2].Name = "Autofollow";
-                AuthorizeThreads[2].Start();
-                AuthorizeThreads[2].IsBackground = true;
+                workerThreads[2] = new Thread(() => { while (true) { AutoFollow(); } });
+                workerThreads[2].Name = "Autofollow";
+                workerThreads[2].Start();
+                workerThreads[2].IsBackground = true;
 
             }
             catch (Exception ex)
