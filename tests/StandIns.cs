@@ -149,12 +149,24 @@ INSERT INTO tweet_queue (tid, accid, tweets, sent) VALUES (1, 101, 'first tweet'
         }
 
         /// <summary>
-        /// The lines of one of the form's lists, as "first column | second column".
+        /// The lines of one of the form's lists, as "first column | second column". Under Mono a
+        /// list on a tab never shown has no handle, so the workers add its lines on their own
+        /// threads; a read that meets a line half added, or the list changing, is made again.
         /// </summary>
         public static List<string> Lines(Form form, string listView)
         {
-            return (List<string>)form.Invoke(new Func<List<string>>(() =>
-                Field<ListView>(form, listView).Items.Cast<ListViewItem>().Select(i => i.Text + " | " + i.SubItems[1].Text).ToList()));
+            while (true)
+            {
+                try
+                {
+                    return (List<string>)form.Invoke(new Func<List<string>>(() =>
+                        Field<ListView>(form, listView).Items.Cast<ListViewItem>().Select(i => i.Text + " | " + i.SubItems[1].Text).ToList()));
+                }
+                catch (Exception e) when (e is ArgumentOutOfRangeException || e is InvalidOperationException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
         }
 
         public static void WaitFor(Func<bool> condition)
